@@ -1,0 +1,7 @@
+namespace EvbeVio.Services
+{
+    public interface ILogger
+    {
+        void Log(string message);
+    }
+}
