@@ -48,7 +48,7 @@ namespace EvbeVio.Tests
 
         internal static string Write(List<(string Code, string Value)> pairs)
         {
-            var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".dxf");
+            var path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, Guid.NewGuid().ToString("N") + ".dxf");
             File.WriteAllText(path, string.Concat(pairs.Select(p => $"{p.Code.PadLeft(3)}\r\n{p.Value}\r\n")));
             return path;
         }
@@ -103,7 +103,7 @@ namespace EvbeVio.Tests
         {
             var logged = new List<string>();
             var extractor = new DxfTextExtractor(new CallbackLogger(logged.Add));
-            var input = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".dxf");
+            var input = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, Guid.NewGuid().ToString("N") + ".dxf");
             File.WriteAllText(input, "  0\nSECTION\nnot a code\nENTITIES\n");
 
             var ex = Assert.Throws<InvalidOperationException>(() => extractor.ExtractTexts(input));
