@@ -29,6 +29,9 @@ namespace EvbeVio.Models
         public string WxPayApiKey { get; set; } = string.Empty;
         public string WxPayBaseUrl { get; set; } = "http://localhost:8000/api/v3/wxpay";
 
+        /// <summary>Hosts the splash window pings when the server can't be reached.</summary>
+        public string[] NetworkCheckHosts { get; set; } = { "114.114.114.114", "8.8.8.8", "www.baidu.com" };
+
         public LlmProviderConfig? GetActiveLlmConfig()
         {
             return ActiveLlmConfigIndex >= 0 && ActiveLlmConfigIndex < LlmConfigs.Count ? LlmConfigs[ActiveLlmConfigIndex] : null;

@@ -22,7 +22,7 @@ namespace EvbeVio.Services
 
         private const string API_SECRET_KEY = "YOUR_API_SECRET_KEY";
         private const int SIGNATURE_EXPIRE_SECONDS = 300;
-        private const string WXPAY_BASE_URL = "https://pay.example/api/v3/wxpay";
+        private string WXPAY_BASE_URL = "https://pay.example/api/v3/wxpay";
 
         private string _userToken = string.Empty; // 用户登录Token
 
@@ -862,9 +862,10 @@ namespace EvbeVio.Services
         /// <summary>
         /// 设置微信支付API Key（兼容服务器代理模式保留，自主支付模式不使用）
         /// </summary>
-        public void SetWxPayApiKey(string apiKey)
+        public void SetWxPayApiKey(string apiKey, string baseUrl = null)
         {
             _wxPayApiKey = apiKey;
+            if (!string.IsNullOrEmpty(baseUrl)) WXPAY_BASE_URL = baseUrl.TrimEnd('/');
         }
 
         /// <summary>

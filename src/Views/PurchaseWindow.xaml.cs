@@ -37,7 +37,7 @@ namespace EvbeVio.Views
 
             if (!string.IsNullOrEmpty(config.WxPayApiKey))
             {
-                _apiService.SetWxPayApiKey(config.WxPayApiKey);
+                _apiService.SetWxPayApiKey(config.WxPayApiKey, config.WxPayBaseUrl);
             }
 
             Loaded += PurchaseWindow_Loaded;

@@ -50,7 +50,7 @@ namespace EvbeVio.Views
                 }
                 if (!string.IsNullOrEmpty(_config.WxPayApiKey))
                 {
-                    _apiService.SetWxPayApiKey(_config.WxPayApiKey);
+                    _apiService.SetWxPayApiKey(_config.WxPayApiKey, _config.WxPayBaseUrl);
                 }
 
                 // 检查服务器连接和额度
@@ -124,7 +124,7 @@ namespace EvbeVio.Views
                 // 尝试 ping 公共 DNS
                 using (var ping = new System.Net.NetworkInformation.Ping())
                 {
-                    string[] testIps = { "114.114.114.114", "8.8.8.8", "www.baidu.com" };
+                    string[] testIps = _config.NetworkCheckHosts;
                     foreach (var ip in testIps)
                     {
                         try
