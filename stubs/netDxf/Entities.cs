@@ -17,6 +17,7 @@ namespace netDxf.Entities
 
         internal void SetValue(string value)
         {
+            value = value.Replace("\r\n", " ").Replace('\n', ' ');
             var pair = Record.FirstOrDefault(p => p.Code == 1);
             if (pair == null) Record.Add(new DxfPair { CodeLine = "  1", Code = 1, Value = value });
             else pair.Value = value;
@@ -50,6 +51,8 @@ namespace netDxf.Entities
             }
             set
             {
+                // A value line can't hold a line break; MTEXT writes it as its paragraph code.
+                value = value.Replace("\r\n", "\\P").Replace("\n", "\\P");
                 int at = Record.FindIndex(p => p.Code == 1 || p.Code == 3);
                 if (at < 0) at = Record.Count;
                 Record.RemoveAll(p => p.Code == 1 || p.Code == 3);
