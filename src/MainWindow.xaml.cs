@@ -257,9 +257,8 @@ namespace EvbeVio
             _completedCount = 0;
             _failedCount = 0;
 
-            // Directory.GetFiles throws if any subfolder is inaccessible. Nothing here catches
-            // that, so callers receive the exception.
-            var files = Directory.GetFiles(directory, "*.dwg", SearchOption.AllDirectories)
+            // Subfolders that cannot be read are skipped; hidden and system files are still listed.
+            var files = Directory.GetFiles(directory, "*.dwg", new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0, MatchType = MatchType.Win32 })
                 .Where(f => !Path.GetFileName(f).Contains("_translated"))
                 .ToList();
 
@@ -274,6 +273,7 @@ namespace EvbeVio
                 });
             }
 
+            UpdateStatisticsDisplay(files.Count, 0, 0);
             UpdateStatus($"找到 {files.Count} 个DWG文件");
 
             // 更新文件数量横幅
@@ -1005,7 +1005,7 @@ namespace EvbeVio
             {
                 task.IsSelected = _selectAllState;
             }
-            SelectAllButton.Content = _selectAllState ? "全选" : "取消全选";
+            SelectAllButton.Content = _selectAllState ? "取消全选" : "全选";
         }
 
         private void RemoveSelectedButton_Click(object sender, RoutedEventArgs e)

@@ -264,7 +264,7 @@ namespace EvbeVio.Services
                 CloseHandle(hStdErrWrite);
 
                 // 通过进程ID获取.NET Process对象
-                var process = System.Diagnostics.Process.GetProcessById((int)pi.dwProcessId);
+                using var process = System.Diagnostics.Process.GetProcessById((int)pi.dwProcessId);
                 _currentProcess = process;
                 CloseHandle(pi.hProcess);
                 CloseHandle(pi.hThread);
@@ -275,8 +275,8 @@ namespace EvbeVio.Services
                 {
                     // Both pipes are drained at the same time so a full pipe buffer cannot block
                     // the child and stall its exit.
-                    var stdoutTask = Task.Run(() => ReadPipeToEnd(hStdOutRead), ct);
-                    var stderrTask = Task.Run(() => ReadPipeToEnd(hStdErrRead), ct);
+                    var stdoutTask = Task.Run(() => ReadPipeToEnd(hStdOutRead));
+                    var stderrTask = Task.Run(() => ReadPipeToEnd(hStdErrRead));
 
                     try
                     {

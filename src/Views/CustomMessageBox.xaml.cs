@@ -8,6 +8,8 @@ namespace EvbeVio.Views
 {
     public partial class CustomMessageBox : Window
     {
+        private bool _cancelled;
+
         public CustomMessageBox()
         {
             InitializeComponent();
@@ -106,7 +108,7 @@ namespace EvbeVio.Views
             }
             else
             {
-                if (button == MessageBoxButton.YesNo || button == MessageBoxButton.YesNoCancel)
+                if ((button == MessageBoxButton.YesNo || button == MessageBoxButton.YesNoCancel) && !msgBox._cancelled)
                     return MessageBoxResult.No;
                 return MessageBoxResult.Cancel;
             }
@@ -213,7 +215,7 @@ namespace EvbeVio.Views
             if (button == MessageBoxButton.OKCancel || button == MessageBoxButton.YesNoCancel)
             {
                 var cancelBtn = CreateButton("取 消", "SecondaryButton", MessageBoxResult.Cancel);
-                cancelBtn.Click += (s, e) => { msgBox.DialogResult = false; msgBox.Close(); };
+                cancelBtn.Click += (s, e) => { msgBox._cancelled = true; msgBox.DialogResult = false; msgBox.Close(); };
                 msgBox.ButtonPanel.Children.Add(cancelBtn);
             }
         }
