@@ -321,7 +321,7 @@ namespace EvbeVio
                 return;
             }
 
-            // v2.0 配额检查（永久额度用户跳过）
+            // 配额检查（永久额度用户跳过）
             int currentQuota = 0;
             if (!_config.IsPermanent)
             {
@@ -370,7 +370,7 @@ namespace EvbeVio
             _cancellationTokenSource = new CancellationTokenSource();
             _totalStopwatch = Stopwatch.StartNew();
 
-            // v2.1 重置进度（保留任务状态，仅更新选中的任务）
+            // 重置进度（保留任务状态，仅更新选中的任务）
             _completedCount = 0;
             _failedCount = 0;
             _runningCount = 0;
@@ -388,7 +388,7 @@ namespace EvbeVio
 
                 processor = new BatchProcessor(_config, _logger);
 
-                // v2.0 订阅配额消费事件
+                // 订阅配额消费事件
                 processor.OnQuotaConsumed += async (remaining) =>
                 {
                     await Dispatcher.InvokeAsync(() =>

@@ -92,7 +92,7 @@ namespace EvbeVio.Services
             if (texts.Count == 0)
                 return new List<string>();
 
-            // ✅ 显示实际要翻译的条数（可能是过滤后的100条，而非文件总数）
+            // 显示实际要翻译的条数（可能是过滤后的100条，而非文件总数）
             _logger?.Log($"开始翻译 {texts.Count} 条文本{(totalTexts.HasValue ? $"（共 {totalTexts} 条）" : "")}...");
 
             // ==================== 永久版：本地大模型翻译 ====================
@@ -315,7 +315,7 @@ namespace EvbeVio.Services
                     // batches pass null so the server's count is not overwritten.
                     try
                     {
-                        // ✅ 只在第一批次传入总文本数，后续批次不覆盖（统计口径一致）
+                        // 只在第一批次传入总文本数，后续批次不覆盖（统计口径一致）
                         var translations = await TranslateBatchAsync(
                             originalTexts,
                             targetLanguage,
