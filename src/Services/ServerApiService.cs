@@ -22,7 +22,7 @@ namespace EvbeVio.Services
 
         private const string API_SECRET_KEY = "YOUR_API_SECRET_KEY";
         private const int SIGNATURE_EXPIRE_SECONDS = 300;
-        private string WXPAY_BASE_URL = "https://pay.example/api/v3/wxpay";
+        private string _wxPayBaseUrl = "https://pay.example/api/v3/wxpay";
 
         private string _userToken = string.Empty; // 用户登录Token
 
@@ -314,7 +314,7 @@ namespace EvbeVio.Services
                 {
                     throw new UnauthorizedException("登录已过期，请重新登录");
                 }
-                else if (response.StatusCode == (System.Net.HttpStatusCode)429)
+                else if (response.StatusCode == System.Net.HttpStatusCode.TooManyRequests)
                 {
                     var error = JsonConvert.DeserializeObject<ErrorResponse>(content);
                     throw new RateLimitException(error?.Detail ?? "请求太频繁，请稍后再试", 5);
@@ -865,7 +865,7 @@ namespace EvbeVio.Services
         public void SetWxPayApiKey(string apiKey, string baseUrl = null)
         {
             _wxPayApiKey = apiKey;
-            if (!string.IsNullOrEmpty(baseUrl)) WXPAY_BASE_URL = baseUrl.TrimEnd('/');
+            if (!string.IsNullOrEmpty(baseUrl)) _wxPayBaseUrl = baseUrl.TrimEnd('/');
         }
 
         /// <summary>
@@ -962,7 +962,7 @@ namespace EvbeVio.Services
                     "application/json"
                 );
 
-                var url = $"{WXPAY_BASE_URL}/orders";
+                var url = $"{_wxPayBaseUrl}/orders";
                 var request = new HttpRequestMessage(HttpMethod.Post, url)
                 {
                     Content = content
@@ -1020,7 +1020,7 @@ namespace EvbeVio.Services
                     };
                 }
 
-                var url = $"{WXPAY_BASE_URL}/orders/{orderNo}";
+                var url = $"{_wxPayBaseUrl}/orders/{orderNo}";
                 var request = new HttpRequestMessage(HttpMethod.Get, url);
                 request.Headers.TryAddWithoutValidation("Authorization", $"Bearer {_wxPayApiKey}");
 
