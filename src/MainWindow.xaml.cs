@@ -398,20 +398,17 @@ namespace EvbeVio
                 };
 
                 // 按顺序逐个处理所有任务
-                var tasks = selectedTasks;
-                var totalCount = tasks.Count;
-
                 // Files are processed strictly one after another. Cancellation is tested only
                 // between files here. Stopping a file already in progress depends on
                 // ProcessFileAsync honouring the token.
-                for (int i = 0; i < tasks.Count; i++)
+                for (int i = 0; i < selectedTasks.Count; i++)
                 {
-                    var task = tasks[i];
+                    var task = selectedTasks[i];
                     if (_cancellationTokenSource.Token.IsCancellationRequested) break;
 
                     try
                     {
-                        _logger.Log($"[顺序] 开始处理 ({i + 1}/{totalCount}): {task.FileName}");
+                        _logger.Log($"[顺序] 开始处理 ({i + 1}/{totalSelected}): {task.FileName}");
 
                         // Progress reports for one file are forwarded at most every 200 ms. Each
                         // forwarded update copies counts and status onto the bound task on the UI
@@ -455,11 +452,11 @@ namespace EvbeVio
                         // _runningCount counts files handled so far, whatever their outcome. For
                         // example, 3 handled out of 4 gives pct 0.75 and the text "3/4".
                         _runningCount++;
-                        var pct = (double)_runningCount / totalCount;
+                        var pct = (double)_runningCount / totalSelected;
                         Dispatcher.InvokeAsync(() =>
                         {
                             UpdateProgressRing(pct);
-                            MainProgressBar.Text = $"{_runningCount}/{totalCount}";
+                            MainProgressBar.Text = $"{_runningCount}/{totalSelected}";
                         });
 
                         RequestThrottledStatsUpdate();
@@ -491,13 +488,12 @@ namespace EvbeVio
                 var successCount = selectedTasks.Count(t => t.Status == TranslationStatus.Completed);
                 var failedCount = selectedTasks.Count(t => t.Status == TranslationStatus.Failed);
                 var skippedCount = selectedTasks.Count(t => t.Status == TranslationStatus.Skipped);
-                var total = selectedTasks.Count;
 
                 UpdateStatus($"处理完成: 成功 {successCount}, 失败 {failedCount}, 跳过 {skippedCount}");
 
                 // 完成时进度环满
                 UpdateProgressRing(1.0);
-                MainProgressBar.Text = $"{totalCount}/{totalCount}";
+                MainProgressBar.Text = $"{totalSelected}/{totalSelected}";
 
                 _logger.Log($"批量处理完成: 成功 {successCount}, 失败 {failedCount}, 跳过 {skippedCount}");
 
@@ -523,12 +519,12 @@ namespace EvbeVio
                 }
 
                 // 更新最终统计
-                UpdateStatisticsDisplay(total, successCount, failedCount);
+                UpdateStatisticsDisplay(totalSelected, successCount, failedCount);
 
                 // 批量完成后：成功的文件自动取消选中，失败的保持选中
                 if (successCount > 0 || failedCount > 0)
                 {
-                    foreach (var task in selectedTasks!)
+                    foreach (var task in selectedTasks)
                     {
                         if (task.Status == TranslationStatus.Completed)
                             task.IsSelected = false;

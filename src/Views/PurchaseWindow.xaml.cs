@@ -451,8 +451,7 @@ namespace EvbeVio.Views
                 else if (!string.IsNullOrEmpty(result.QrcodeBase64))
                 {
                     // 兼容旧格式（纯 base64，无 data:image 前缀）
-                    var base64Str = result.QrcodeBase64;
-                    var imageBytes = Convert.FromBase64String(base64Str);
+                    var imageBytes = Convert.FromBase64String(result.QrcodeBase64);
                     using (var ms = new System.IO.MemoryStream(imageBytes))
                     {
                         var bitmap = new BitmapImage();

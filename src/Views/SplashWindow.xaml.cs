@@ -124,12 +124,11 @@ namespace EvbeVio.Views
                 // 尝试 ping 公共 DNS
                 using (var ping = new System.Net.NetworkInformation.Ping())
                 {
-                    string[] testIps = _config.NetworkCheckHosts;
-                    foreach (var ip in testIps)
+                    foreach (var host in _config.NetworkCheckHosts)
                     {
                         try
                         {
-                            var reply = await ping.SendPingAsync(ip, 3000);
+                            var reply = await ping.SendPingAsync(host, 3000);
                             if (reply.Status == System.Net.NetworkInformation.IPStatus.Success)
                             {
                                 SetDetail("本地网络正常 ✓");
