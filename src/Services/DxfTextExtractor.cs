@@ -153,7 +153,7 @@ namespace EvbeVio.Services
                 case MText mtext: if (translationMap.TryGetValue(mtext.Handle, out var translatedMText)) mtext.Value = translatedMText; break;
                 // Attributes belong to the insert, so they are replaced here before recursing into
                 // the referenced block's entities.
-                case Insert insert: foreach (var attrib in insert.Attributes) if (translationMap.TryGetValue(attrib.Handle, out var translatedAttrib)) attrib.Value = translatedAttrib; string? blockName = insert.Block != null ? insert.Block.Name : null; if (!string.IsNullOrEmpty(blockName) && blockCache != null) if (blockCache.TryGetValue(blockName, out var nestedBlock)) { foreach (var entity2 in nestedBlock.Entities) WriteBackToEntityRecursive(entity2, translationMap, blockCache); } break;
+                case Insert insert: foreach (var attrib in insert.Attributes) if (translationMap.TryGetValue(attrib.Handle, out var translatedAttrib)) attrib.Value = translatedAttrib; string? blockName = insert.Block != null ? insert.Block.Name : null; if (!string.IsNullOrEmpty(blockName) && blockCache != null) if (blockCache.TryGetValue(blockName, out var nestedBlock)) { foreach (var blockEntity in nestedBlock.Entities) WriteBackToEntityRecursive(blockEntity, translationMap, blockCache); } break;
                 case Leader leader: if (leader.Annotation is MText leaderMText && translationMap.TryGetValue(leaderMText.Handle, out var translatedLeaderMText)) leaderMText.Value = translatedLeaderMText; else if (leader.Annotation is Text leaderText && translationMap.TryGetValue(leaderText.Handle, out var translatedLeaderText)) leaderText.Value = translatedLeaderText; break;
             }
         }

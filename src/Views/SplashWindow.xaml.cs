@@ -178,7 +178,7 @@ namespace EvbeVio.Views
             Dispatcher.Invoke(() => ProgressBar.IsIndeterminate = indeterminate);
         }
 
-        private void ShowError(string title, string message, string prefix)
+        private void ShowError(string title, string message, string errorCode)
         {
             Dispatcher.Invoke(() =>
             {
@@ -190,7 +190,7 @@ namespace EvbeVio.Views
                 CancelButton.Visibility = Visibility.Visible;
             });
 
-            CustomMessageBox.ShowError(message + "\n\n错误代码: " + prefix, title);
+            CustomMessageBox.ShowError(message + "\n\n错误代码: " + errorCode, title);
             Application.Current.Shutdown();
         }
 

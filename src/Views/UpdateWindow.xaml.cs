@@ -19,7 +19,7 @@ namespace EvbeVio.Views
 
             CurrentVersionText.Text = _currentVersion;
             NewVersionText.Text = _updateInfo.Version;
-            NewVersionText2.Text = _updateInfo.Version;
+            LatestVersionText.Text = _updateInfo.Version;
             ChangeLogText.Text = _updateInfo.ChangeLog ?? "- 修复了一些已知问题\n- 优化了性能";
 
             // 如果是强制更新，隐藏"稍后更新"和"跳过此版本"按钮
