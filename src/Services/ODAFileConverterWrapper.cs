@@ -264,7 +264,7 @@ namespace EvbeVio.Services
                 CloseHandle(hStdErrWrite);
 
                 // 通过进程ID获取.NET Process对象
-                using var process = System.Diagnostics.Process.GetProcessById((int)pi.dwProcessId);
+                using var process = Process.GetProcessById((int)pi.dwProcessId);
                 _currentProcess = process;
                 CloseHandle(pi.hProcess);
                 CloseHandle(pi.hThread);

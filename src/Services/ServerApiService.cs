@@ -958,7 +958,7 @@ namespace EvbeVio.Services
 
                 var content = new StringContent(
                     JsonConvert.SerializeObject(requestBody),
-                    System.Text.Encoding.UTF8,
+                    Encoding.UTF8,
                     "application/json"
                 );
 

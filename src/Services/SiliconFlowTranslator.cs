@@ -190,7 +190,7 @@ namespace EvbeVio.Services
                 throw new Exception($"API 返回错误: {response.StatusCode}, {content}");
 
             // 解析 OpenAI 响应
-            var result = Newtonsoft.Json.JsonConvert.DeserializeObject<Newtonsoft.Json.Linq.JObject>(content);
+            var result = JsonConvert.DeserializeObject<Newtonsoft.Json.Linq.JObject>(content);
             // A reply with no choices or no content gives an empty string. Every text then falls
             // back to its original.
             var choices = result?["choices"] as Newtonsoft.Json.Linq.JArray;

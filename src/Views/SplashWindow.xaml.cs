@@ -114,7 +114,7 @@ namespace EvbeVio.Views
                 SetDetail("正在检测本地网络...");
 
                 // 简单检查网络是否可用
-                bool isNetworkAvailable = System.Net.NetworkInformation.NetworkInterface.GetIsNetworkAvailable();
+                bool isNetworkAvailable = NetworkInterface.GetIsNetworkAvailable();
                 if (!isNetworkAvailable)
                 {
                     SetDetail("本地网络不可用");
@@ -122,14 +122,14 @@ namespace EvbeVio.Views
                 }
 
                 // 尝试 ping 公共 DNS
-                using (var ping = new System.Net.NetworkInformation.Ping())
+                using (var ping = new Ping())
                 {
                     foreach (var host in _config.NetworkCheckHosts)
                     {
                         try
                         {
                             var reply = await ping.SendPingAsync(host, 3000);
-                            if (reply.Status == System.Net.NetworkInformation.IPStatus.Success)
+                            if (reply.Status == IPStatus.Success)
                             {
                                 SetDetail("本地网络正常 ✓");
                                 return true;
@@ -140,7 +140,7 @@ namespace EvbeVio.Views
                 }
 
                 // 尝试 HTTP 请求
-                using (var httpClient = new System.Net.Http.HttpClient())
+                using (var httpClient = new HttpClient())
                 {
                     httpClient.Timeout = TimeSpan.FromSeconds(5);
                     try
